@@ -60,6 +60,7 @@ static class Programa
             Falha(ex);
             return 1;
         }
+        janela.Window.Closed += (s, e) => app.Shutdown();
         app.Run(janela.Window);
         return 0;
     }
