@@ -185,7 +185,12 @@ static class Instalador
                 }
             }
         }
-        Directory.Move(conteudo, jogo.PastaJogo);
+        try { Directory.Move(conteudo, jogo.PastaJogo); }
+        catch
+        {
+            if (Directory.Exists(antigo)) Directory.Move(antigo, jogo.PastaJogo);
+            throw;
+        }
         File.WriteAllText(jogo.ArquivoVersao, jogo.VersaoNova);
 
         // Limpa o que sobrou, sem travar se algum arquivo ainda estiver em uso.

@@ -60,17 +60,19 @@ class Catalogo
         var cache = Path.Combine(Programa.Casa, "cache", "catalogo.json");
         string json = null;
         bool doCache = false;
+        Catalogo c = null;
         try
         {
             json = Util.BaixarTexto(Programa.UrlCatalogo);
-            File.WriteAllText(cache, json, Encoding.UTF8);
+            c = Ler(json);
+            try { File.WriteAllText(cache, json, Encoding.UTF8); } catch { }
         }
         catch
         {
             if (File.Exists(cache)) { json = File.ReadAllText(cache, Encoding.UTF8); doCache = true; }
         }
         if (json == null) return null;
-        var c = Ler(json);
+        if (c == null) try { c = Ler(json); } catch { return null; }
         c.DoCache = doCache;
         return c;
     }

@@ -122,11 +122,18 @@ public class LauncherTestes : IDisposable
         Assert.Equal("2.0", cat.LauncherVersao);
         Assert.Equal(new[] { "sumido" }, cat.Jogos.Select(j => j.Id));
 
+        // Uma página de erro no lugar do JSON cai no cache sem estragá-lo.
+        File.WriteAllText(Path.Combine(pasta, "erro.json"), "<html>erro</html>");
+        Programa.UrlCatalogo = Url("erro.json");
+        Assert.True(Catalogo.Carregar().DoCache);
+
         Programa.UrlCatalogo = Url("sumiu.json");
         cat = Catalogo.Carregar();
         Assert.True(cat.DoCache);
         Assert.Single(cat.Jogos);
 
+        File.WriteAllText(Path.Combine(Programa.Casa, "cache", "catalogo.json"), "<html>erro</html>");
+        Assert.Null(Catalogo.Carregar());
         File.Delete(Path.Combine(Programa.Casa, "cache", "catalogo.json"));
         Assert.Null(Catalogo.Carregar());
     }
