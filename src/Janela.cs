@@ -187,8 +187,8 @@ partial class Janela
 
         // When this reports true, the window closes at once and nothing below runs, not even
         // drawing the catalogue.
-        var f3Instalado = await Task.Run<bool>(() => AutoInstalacao.Atualizar(catalogo));
-        if (f3Instalado)
+        var launcherAtualizado = await Task.Run(() => AutoInstalacao.Atualizar(catalogo));
+        if (launcherAtualizado)
         {
             Window.Close();
             return;
