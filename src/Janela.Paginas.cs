@@ -167,7 +167,7 @@ partial class Janela
 
         await Instalador.ConferirEAtualizar(jogo, forcar, progresso);
         // Notes are read again after the update because the update may have brought new ones.
-        await Task.Run((Action)(() => Instalador.LerNotas(jogo)));
+        await Task.Run(() => Instalador.LerNotas(jogo));
 
         ocupado = false;
         // The bar is hidden whichever game was updated, since only one update can run.

@@ -194,7 +194,7 @@ partial class Janela
             return;
         }
 
-        await Task.Run((Action)(() => AutoInstalacao.Instalar(catalogo)));
+        await Task.Run(() => AutoInstalacao.Instalar(catalogo));
         // On the first run the game comes from the start-up argument, then the last one viewed,
         // then the first in the list. On a manual re-check the current game is looked up again by
         // Id, because the reloaded catalogue holds new objects.
@@ -211,7 +211,7 @@ partial class Janela
         // without blocking the window.
         MostrarJogo(atual);
         MontarBiblioteca();
-        await Task.Run((Action)(() => { foreach (var j in catalogo.Jogos) { Instalador.LerManifesto(j); Instalador.LerNotas(j); } }));
+        await Task.Run(() => { foreach (var j in catalogo.Jogos) { Instalador.LerManifesto(j); Instalador.LerNotas(j); } });
         MostrarJogo(atual);
         MontarBiblioteca();
         MontarNovidades();
