@@ -125,11 +125,9 @@ partial class Janela
 
         Window.Icon = Recurso("icone.png");
         logo.Source = Recurso("logo_velnovio.png");
-        // The update notice in Iniciar compares the server version against "2.0", so this text and
-        // that literal must change together.
-        versaoLauncher.Text = "VELNOVIO Launcher 2.0";
+        versaoLauncher.Text = "VELNOVIO Launcher " + Programa.Versao;
         pastaJogosTexto.Text = Programa.Base;
-        sobreTexto.Text = "VELNOVIO Launcher 2.0\nInstala, atualiza e abre os jogos da VELNOVIO Games. Os jogos ficam em " + Programa.Base + "; o launcher, em " + Programa.Casa + ".";
+        sobreTexto.Text = "VELNOVIO Launcher " + Programa.Versao + "\nInstala, atualiza e abre os jogos da VELNOVIO Games. Os jogos ficam em " + Programa.Base + "; o launcher, em " + Programa.Casa + ".";
         opcaoAuto.IsChecked = config.AutoAtualizar;
         opcaoFechar.IsChecked = config.FecharAoJogar;
 
@@ -216,9 +214,9 @@ partial class Janela
         MontarBiblioteca();
         MontarNovidades();
 
-        // The notice appears only when the server reports a strictly newer launcher than 2.0. A
+        // The notice appears only when the server reports a strictly newer launcher than this one. A
         // missing version shows nothing.
-        if (catalogo.LauncherVersao != null && Util.Comparar(catalogo.LauncherVersao, "2.0") > 0)
+        if (catalogo.LauncherVersao != null && Util.Comparar(catalogo.LauncherVersao, Programa.Versao) > 0)
         {
             avisoLauncherTexto.Text = "Launcher " + catalogo.LauncherVersao + " disponível: reabra para atualizar.";
             avisoLauncher.Visibility = Visibility.Visible;
